@@ -52,6 +52,8 @@ namespace symevia
             LB_FILE_NAME;
         private System.Windows.Forms.Label 
             LB_STATUS;
+        private System.Windows.Forms.LinkLabel 
+            IDC_LL_TERM;
 
         private string msFileName = "";
         private string msTitle = "";
@@ -338,6 +340,7 @@ namespace symevia
             this.BT_CLOSE = new System.Windows.Forms.Button();
             this.LB_FILE_NAME = new System.Windows.Forms.Label();
             this.LB_STATUS = new System.Windows.Forms.Label();
+            this.IDC_LL_TERM = new System.Windows.Forms.LinkLabel();
             this.SuspendLayout();
             // 
             // LB_PERCENTAGE
@@ -369,6 +372,12 @@ namespace symevia
             this.LB_STATUS.Cursor = System.Windows.Forms.Cursors.Default;
             this.LB_STATUS.Name = "LB_STATUS";
             // 
+            // IDC_LL_TERM
+            // 
+            resources.ApplyResources(this.IDC_LL_TERM, "IDC_LL_TERM");
+            this.IDC_LL_TERM.Name = "IDC_LL_TERM";
+            this.IDC_LL_TERM.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.IDC_LL_TERM_LinkClicked);
+            // 
             // MainForm
             // 
             resources.ApplyResources(this, "$this");
@@ -380,6 +389,7 @@ namespace symevia
             this.Controls.Add(this.BT_CLOSE);
             this.Controls.Add(this.LB_PERCENTAGE);
             this.Controls.Add(this.PB_UPLOADING);
+            this.Controls.Add(this.IDC_LL_TERM);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "MainForm";
