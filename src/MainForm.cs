@@ -175,8 +175,9 @@ namespace symevia
 
         private void OnFinished(string sResult, bool bError)
         {
-            // Only success fills the bar. An error leaves the bar and label where the last
-            // progress left them.
+            // The status shows the result. Only success fills the bar. An error leaves the bar and
+            // percentage where the last progress left them.
+            LB_STATUS.Text = sResult;
             if (!bError)
             {
                 LB_PERCENTAGE.Text = "100%";

@@ -123,5 +123,16 @@ namespace symevia.Tests
             Assert.Equal(100, ((ProgressBar)form.Controls["PB_UPLOADING"]).Value);
             form.Dispose();
         }
+
+        [Fact]
+        public void EmptyVideoPathShowsStepAndErrorAndEnablesClose()
+        {
+            MainForm form = Open(JobFile("", "public"));
+            WaitForUpload(form);
+            Assert.Equal("[VideoStatus]\r\nFileNameEmpty", form.Controls["LB_STATUS"].Text);
+            Assert.Equal("0%", form.Controls["LB_PERCENTAGE"].Text);
+            Assert.True(form.Controls["BT_CLOSE"].Enabled);
+            form.Dispose();
+        }
     }
 }
