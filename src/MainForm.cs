@@ -113,6 +113,9 @@ namespace symevia
 
             this.Update();
 
+            // The upload posts to the form through BeginInvoke, which needs the window handle.
+            CreateHandle();
+
             // The upload blocks on sign-in and transfer, so it runs off the UI thread to keep the
             // form painting.
             mThread = new Thread( Upload );
