@@ -37,7 +37,7 @@ namespace symevia.Tests
             return job;
         }
 
-        // Shown as Application.Run shows it, so that the upload thread can post to the form.
+        // Shown as Application.Run shows it.
         static MainForm Open(string job)
         {
             var form = new MainForm(job);
