@@ -82,7 +82,8 @@ namespace UploadStandIn
             else
             {
                 // One chunk: "Content-Range: bytes FIRST-LAST/TOTAL".
-                string video = Path.Combine(folder, Path.GetFileName(request.Url.AbsolutePath));
+                string id = Path.GetFileName(request.Url.AbsolutePath);
+                string video = Path.Combine(folder, id);
                 Match range = Regex.Match(request.Headers["Content-Range"], @"bytes (\d+)-\d+/(\d+)");
                 long received;
                 using (var file = new FileStream(video, FileMode.OpenOrCreate))
@@ -99,9 +100,10 @@ namespace UploadStandIn
                 else
                 {
                     JObject metadata = JObject.Parse(File.ReadAllText(video + ".json"));
-                    metadata["id"] = Path.GetFileName(video);
-                    File.WriteAllText(video + ".json", metadata.ToString());
-                    byte[] answer = Encoding.UTF8.GetBytes(metadata.ToString());
+                    metadata["id"] = id;
+                    string json = metadata.ToString();
+                    File.WriteAllText(video + ".json", json);
+                    byte[] answer = Encoding.UTF8.GetBytes(json);
                     response.ContentType = "application/json";
                     response.OutputStream.Write(answer, 0, answer.Length);
                 }
