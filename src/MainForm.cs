@@ -70,12 +70,13 @@ namespace symevia
                 // The job file is read as UTF-16, one field per line: video path, title,
                 // description, visibility.
                 StreamReader f = new System.IO.StreamReader(sFileName, System.Text.Encoding.Unicode);
-                msFileName = f.ReadLine();
+                msFileName = f.ReadLine() ?? "";
                 msTitle = f.ReadLine();
                 msDesc = f.ReadLine();
 
-                string perm = f.ReadLine();
-                // Any visibility text other than exactly "private" or "unlisted" becomes public.
+                string perm = f.ReadLine() ?? "";
+                // Any visibility text other than exactly "private" or "unlisted", or none, becomes
+                // public.
                 if (perm.Equals("private"))
                 {
                     mePermission = UpPerm.up_private;
@@ -169,8 +170,10 @@ namespace symevia
                     break;
 
                 case UploadStatus.Completed:
+                    // Reported after ResponseReceived, so the status keeps the completion message
+                    // that OnFinished showed.
                     BT_CLOSE.Enabled = true;
-                    break;
+                    return;
             }
             LB_STATUS.Text = progress.Status.ToString();
             this.Update();
@@ -272,7 +275,7 @@ namespace symevia
                     step = "FileStream";
                     WriteLine(step);
 
-                    using (var fileStream = new FileStream(msFileName, FileMode.Open))
+                    using (var fileStream = new FileStream(msFileName, FileMode.Open, FileAccess.Read))
                     {
                         msFileSz = fileStream.Length;
 

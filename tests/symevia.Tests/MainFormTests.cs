@@ -110,8 +110,13 @@ namespace symevia.Tests
             new Random(7).NextBytes(bytes);
             File.WriteAllBytes(video, bytes);
 
-            MainForm form = Open(JobFile(video, "unlisted"));
-            WaitForUpload(form);
+            // Held open elsewhere for reading, as a player would hold it; the upload only reads.
+            MainForm form;
+            using (new FileStream(video, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                form = Open(JobFile(video, "unlisted"));
+                WaitForUpload(form);
+            }
 
             string metadata = Directory.GetFiles(Received, "*.json").Single();
             Assert.True(bytes.SequenceEqual(File.ReadAllBytes(Path.ChangeExtension(metadata, null))));
@@ -121,6 +126,7 @@ namespace symevia.Tests
             Assert.Equal("unlisted", (string)sent["status"]["privacyStatus"]);
             Assert.Equal("100%", form.Controls["LB_PERCENTAGE"].Text);
             Assert.Equal(100, ((ProgressBar)form.Controls["PB_UPLOADING"]).Value);
+            Assert.Equal("Upload complete", form.Controls["LB_STATUS"].Text);
             form.Dispose();
         }
 
