@@ -128,7 +128,7 @@ namespace symevia
             Console.WriteLine( sFormat, args );
         }
 
-        private void BT_CANCEL_Click(object sender, EventArgs e)
+        private void BT_CLOSE_Click(object sender, EventArgs e)
         {
             if (mThread != null)
             {
@@ -366,7 +366,7 @@ namespace symevia
             resources.ApplyResources(this.BT_CLOSE, "BT_CLOSE");
             this.BT_CLOSE.Name = "BT_CLOSE";
             this.BT_CLOSE.UseVisualStyleBackColor = true;
-            this.BT_CLOSE.Click += new System.EventHandler(this.BT_CANCEL_Click);
+            this.BT_CLOSE.Click += new System.EventHandler(this.BT_CLOSE_Click);
             // 
             // LB_FILE_NAME
             // 
