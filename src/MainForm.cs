@@ -287,7 +287,7 @@ namespace symevia
                         // These handlers are raised on the upload thread, so each one posts its
                         // work to the form.
                         videosInsertRequest.ProgressChanged += new Action<IUploadProgress>(onProgressChanged);
-                        videosInsertRequest.ResponseReceived += new Action<Video>(onResponceReceived);
+                        videosInsertRequest.ResponseReceived += new Action<Video>(onResponseReceived);
                         step = "Upload";
                         WriteLine(step);
                         WriteLine("start upload");
@@ -319,7 +319,7 @@ namespace symevia
             this.BeginInvoke( new UpdateProgDelegate(OnUpdateProgress), new object[]{progress} );
         }
 
-        private void onResponceReceived( Video aVideo )
+        private void onResponseReceived( Video aVideo )
         {
             WriteLine("Video id '{0}' was successfully uploaded.", aVideo.Id);
             this.BeginInvoke(new FinishDelegate(OnFinished), new object[] { Resources.IDS_COMPLETE, false });
