@@ -104,11 +104,10 @@ namespace symevia
                 MessageBox.Show( ex.ToString() );
             }
 
-            string s = msFileName;
             // For "C:\v\a.mp4", LastIndexOf gives 4, so the label shows "a.mp4". A path with no
             // backslash gives -1 + 1 = 0 and is shown whole.
-            int p = s.LastIndexOf( '\\' ) + 1;
-            LB_FILE_NAME.Text = s.Substring(p);
+            int p = msFileName.LastIndexOf( '\\' ) + 1;
+            LB_FILE_NAME.Text = msFileName.Substring(p);
             LB_PERCENTAGE.Text = "0%";
             LB_STATUS.Text = "Preparing";
 
@@ -153,7 +152,7 @@ namespace symevia
 
                     // msFileSz is set from the stream before Insert, so it is known here. Sending
                     // 2,500,000 of 10,000,000 bytes gives 25.
-                    int pct = (int)(100.0f * ((float)progress.BytesSent / (float)msFileSz));
+                    int pct = (int)(100.0f * ((float)progress.BytesSent / msFileSz));
                     PB_UPLOADING.Value = pct;
                     LB_PERCENTAGE.Text = pct.ToString() + "%";
                     break;
