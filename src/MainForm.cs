@@ -35,7 +35,7 @@ namespace symevia
         private delegate void                   FinishDelegate(string sResult, bool bError);
 
         private UpPerm                          mePermission;
-        private long                            msFileSz;
+        private long                            mlFileSz;
         private Thread                          mThread;
         private IContainer components;
         
@@ -150,9 +150,9 @@ namespace symevia
                 case UploadStatus.Uploading:
                     WriteLine("{0} bytes sent.", progress.BytesSent);
 
-                    // msFileSz is set from the stream before Insert, so it is known here. Sending
+                    // mlFileSz is set from the stream before Insert, so it is known here. Sending
                     // 2,500,000 of 10,000,000 bytes gives 25.
-                    int pct = (int)(100.0f * ((float)progress.BytesSent / msFileSz));
+                    int pct = (int)(100.0f * ((float)progress.BytesSent / mlFileSz));
                     PB_UPLOADING.Value = pct;
                     LB_PERCENTAGE.Text = pct.ToString() + "%";
                     break;
@@ -276,7 +276,7 @@ namespace symevia
 
                     using (var fileStream = new FileStream(msFileName, FileMode.Open, FileAccess.Read))
                     {
-                        msFileSz = fileStream.Length;
+                        mlFileSz = fileStream.Length;
 
                         step = "Insert";
                         WriteLine(step);
